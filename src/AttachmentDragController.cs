@@ -216,7 +216,7 @@ internal sealed class AttachmentDragController : IDisposable
                 // With ResponseHeadersRead, the client timeout covers only the headers, so the
                 // body read gets its own 45 s limit.
                 timeout.CancelAfter(TimeSpan.FromSeconds(45));
-                await using Stream stream = await response.Content.ReadAsStreamAsync(timeout.Token);
+                using Stream stream = await response.Content.ReadAsStreamAsync(timeout.Token);
                 using MemoryStream output = new();
                 byte[] buffer = new byte[81920];
                 while (await stream.ReadAsync(buffer, timeout.Token) is int count and > 0)

@@ -70,7 +70,7 @@ internal static class ShellIconCache
                 ShcneUpdateItem,
                 ShcnfPathW | ShcnfFlushNoWait,
                 executablePath,
-                nint.Zero);
+                IntPtr.Zero);
 
             var version = typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "unknown";
             var cacheDirectory = Path.Combine(
@@ -84,7 +84,7 @@ internal static class ShellIconCache
             // association change and writes the file.
             if (!string.Equals(storedVersion, version, StringComparison.Ordinal))
             {
-                SHChangeNotify(ShcneAssocChanged, ShcnfIdList | ShcnfFlushNoWait, null, nint.Zero);
+                SHChangeNotify(ShcneAssocChanged, ShcnfIdList | ShcnfFlushNoWait, null, IntPtr.Zero);
                 Directory.CreateDirectory(cacheDirectory);
                 File.WriteAllText(versionPath, version);
             }

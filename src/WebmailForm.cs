@@ -752,7 +752,7 @@ sealed class WebmailForm : Form
                     if (accountAddress.Length == 0)
                     {
                         using var chooser = new Form { Text = "Aanmelden bij XelaMail", Width = 420, Height = 180, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
-                        var input = new TextBox { Left = 20, Top = 45, Width = 360, PlaceholderText = "naam@domein.nl" };
+                        var input = new TextBox { Left = 20, Top = 45, Width = 360 };
                         var ok = new Button { Text = "Verbinden", Left = 270, Top = 85, Width = 110 };
                         chooser.Controls.Add(new Label { Text = "Je volledige e-mailadres", Left = 20, Top = 18, Width = 360 });
                         chooser.Controls.Add(input); chooser.Controls.Add(ok); chooser.AcceptButton = ok;

@@ -23,7 +23,7 @@ internal sealed class EncryptedStore : IDisposable {
  /// <summary>
  /// Record names are stored only as HMAC-SHA256 hex under the store key, 64 characters.
  /// </summary>
- string Id(string key)=>Convert.ToHexString(HMACSHA256.HashData(secret,Encoding.UTF8.GetBytes(key)));
+ string Id(string key)=>Convert.ToHexString(new HMACSHA256(secret).ComputeHash(Encoding.UTF8.GetBytes(key)));
  /// <summary>
  /// Layout is 12-byte nonce, 16-byte tag, ciphertext: 100 plaintext bytes become 128. The hashed id
  /// is associated data, so a payload copied to another row fails to open.
