@@ -37,10 +37,40 @@ public sealed class BridgeTests
         using (form)
         {
             Setup.Play(core, "{\"type\":\"offline-store\",\"id\":\"6f1c1a52-2a55-4c1e-9d7e-2b8e0f8f0c11\",\"operation\":\"commit\",\"data\":{\"changes\":[{\"key\":\"note\",\"expected\":0,\"value\":\"hallo\"}]}}");
-            Thread.Sleep(500);
+            Setup.WaitFor("\"id\":\"6f1c1a52-2a55-4c1e-9d7e-2b8e0f8f0c11\",\"ok\":true,\"value\":true");
             Setup.Play(core, "{\"type\":\"offline-store\",\"id\":\"6f1c1a52-2a55-4c1e-9d7e-2b8e0f8f0c12\",\"operation\":\"read\",\"data\":{\"key\":\"note\"}}");
-            Thread.Sleep(500);
-            StringAssert.Contains("\"id\":\"6f1c1a52-2a55-4c1e-9d7e-2b8e0f8f0c12\",\"ok\":true,\"value\":{\"Key\":\"note\",\"Version\":1,\"Value\":\"hallo\"}", Setup.Output.ToString());
+            Setup.WaitFor("\"id\":\"6f1c1a52-2a55-4c1e-9d7e-2b8e0f8f0c12\",\"ok\":true,\"value\":{\"Key\":\"note\",\"Version\":1,\"Value\":\"hallo\"}");
+        }
+    }
+
+    [Test]
+    public void StoredAttachmentIsServedFromApiPhp()
+    {
+        var (form, core) = Setup.OpenWindow("ria@offline.nl");
+        using (form)
+        {
+            Assert.IsTrue(Offline.OfflineProfile.Store("mail.offline.nl", "ria@offline.nl").Commit([
+                new("network", 0, "{\"connected\":false}"),
+                new("access", 0, "{\"denied\":false,\"primary\":\"ria@offline.nl\",\"accounts\":[]}"),
+                new("folder-epochs:ria@offline.nl", 0, "{\"INBOX\":\"e1\"}"),
+                new("binary:ria%40offline.nl:inline:INBOX:5:2", 0, "{\"epoch\":\"e1\",\"ref\":{\"size\":5,\"chunks\":[\"c1\"]},\"headers\":[[\"Content-Type\",\"text/plain\"],[\"Set-Cookie\",\"x=1\"]]}"),
+                new("c1", 0, "\"aGFsbG8=\"")]));
+            var reply = Setup.Play(core, "request https://mail.offline.nl/api.php?action=inline&account=ria%40offline.nl&folder=INBOX&uid=5&part=2");
+            StringAssert.Contains(" 200 OK ", reply);
+            StringAssert.Contains("content-type: text/plain", reply);
+            StringAssert.DoesNotContain("Set-Cookie", reply);
+            StringAssert.EndsWith("length=5" + Environment.NewLine, reply);
+        }
+    }
+
+    [Test]
+    public void ForeignDownloadsAndLinksAreRefused()
+    {
+        var (form, core) = Setup.OpenWindow();
+        using (form)
+        {
+            StringAssert.Contains("download-cancelled", Setup.Play(core, "download https://evil.nl/virus.exe"));
+            StringAssert.Contains("navigation-cancelled", Setup.Play(core, "navigate file:///etc/passwd"));
         }
     }
 }

@@ -48,4 +48,10 @@ public sealed class Setup
         core.PlayAsync(line).GetAwaiter().GetResult();
         return Output.ToString().Substring(before);
     }
+
+    internal static void WaitFor(string text)
+    {
+        for (var tries = 0; tries < 100 && !Output.ToString().Contains(text); tries++) Thread.Sleep(50);
+        StringAssert.Contains(text, Output.ToString());
+    }
 }
