@@ -165,7 +165,7 @@ internal static class UpdaterMode
             try { Process.GetProcessById(int.Parse(args[3])).WaitForExit(60_000); }
             catch (ArgumentException) { }
             Apply(args[1], args[2]);
-            Process.Start(new ProcessStartInfo(Path.Combine(args[2], ExecutableName)) { UseShellExecute = false, WorkingDirectory = args[2] });
+            Process.Start(new ProcessStartInfo(Path.Combine(args[2], ClientUpdater.ExecutableName)) { UseShellExecute = false, WorkingDirectory = args[2] });
         }
         catch (Exception error)
         {
@@ -173,8 +173,6 @@ internal static class UpdaterMode
         }
         return true;
     }
-
-    private static string ExecutableName => ClientUpdater.ExecutableName;
 
     internal static void Apply(string source, string target)
     {
