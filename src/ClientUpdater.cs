@@ -164,8 +164,8 @@ internal static class UpdaterMode
         {
             try { Process.GetProcessById(int.Parse(args[3])).WaitForExit(60_000); }
             catch (ArgumentException) { }
-            Apply(args[1], args[2]);
-            Process.Start(new ProcessStartInfo(Path.Combine(args[2], ClientUpdater.ExecutableName)) { UseShellExecute = false, WorkingDirectory = args[2] });
+            try { Apply(args[1], args[2]); }
+            finally { Process.Start(new ProcessStartInfo(Path.Combine(args[2], ClientUpdater.ExecutableName)) { UseShellExecute = false, WorkingDirectory = args[2] }); }
         }
         catch (Exception error)
         {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
@@ -70,6 +71,28 @@ public sealed class UpdaterTests
         UpdaterMode.Apply(prepared.Directory, target);
         Assert.AreEqual("nieuwe versie", File.ReadAllText(Path.Combine(target, ClientUpdater.ExecutableName)));
         Assert.IsFalse(File.Exists(Path.Combine(target, ClientUpdater.ExecutableName + ".old")));
+    }
+
+    [Test]
+    public void FailedReplacementStartsTheOldClientAgain()
+    {
+        string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        var source = NewFolder();
+        var target = NewFolder();
+        var client = Path.Combine(target, ClientUpdater.ExecutableName);
+        File.WriteAllText(client, "#!/bin/sh\ntouch gestart\n");
+        Process.Start("chmod", "+x " + client)!.WaitForExit();
+        File.WriteAllText(Path.Combine(source, ClientUpdater.ExecutableName), "nieuwe versie");
+        File.WriteAllText(Path.Combine(source, "System.Memory.dll"), "nieuw");
+        File.WriteAllText(Path.Combine(target, "System.Memory.dll"), "oud");
+        // A folder where the backup should go makes that file's replacement fail.
+        Directory.CreateDirectory(Path.Combine(target, "System.Memory.dll.old"));
+
+        Assert.IsTrue(UpdaterMode.TryRun([UpdaterMode.Switch, source, target, int.MaxValue.ToString()]));
+        for (var tries = 0; tries < 100 && !File.Exists(Path.Combine(target, "gestart")); tries++) Thread.Sleep(50);
+        Assert.IsTrue(File.Exists(Path.Combine(target, "gestart")));
+        StringAssert.StartsWith("#!/bin/sh", File.ReadAllText(client));
+        Assert.AreEqual("oud", File.ReadAllText(Path.Combine(target, "System.Memory.dll")));
     }
 
     [Test]
