@@ -13,7 +13,7 @@ const store = (operation, data) => new Promise((resolve, reject) => {
   pending.set(id, { resolve, reject });
   window.chrome.webview.postMessage({ type: 'offline-store', id, operation, data });
 });
-const show = (text) => { document.getElementById('output').textContent = text; };
+const show = (text) => { document.getElementById('output').textContent = text; window.dispatchEvent(new CustomEvent('calvivia-mailbox-ready')); };
 const params = new URLSearchParams(location.search);
 const page = document.body.dataset.page;
 
@@ -32,7 +32,7 @@ if (page === 'index') {
   store('read', { key: params.get('key') || '' })
     .then(item => show(item ? item.Value : 'Dit bericht is niet lokaal opgeslagen.'), error => show(error.message));
 } else if (page === 'attachment') {
-  const url = '/api.php?' + new URLSearchParams({ action: 'attachment', account: params.get('account') || '',
+  const url = '/api.php?' + new URLSearchParams({ action: 'attachment', ...(params.get('account') ? { account: params.get('account') } : {}),
     folder: params.get('folder') || '', uid: params.get('uid') || '', part: params.get('part') || '' });
   fetch(url).then(async response => {
     const blob = await response.blob();
