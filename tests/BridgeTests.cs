@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace CalviVia.Windows.Tests;
 
 public sealed class BridgeTests
@@ -44,7 +46,7 @@ public sealed class BridgeTests
     }
 
     [Test]
-    public void StoredAttachmentIsServedFromApiPhp()
+    public void StoredAttachmentIsServedFromApiPhpAndItsDownloadOpensFromAFreshFolder()
     {
         var (form, core) = Setup.OpenWindow("ria@offline.nl");
         using (form)
@@ -54,12 +56,20 @@ public sealed class BridgeTests
                 new("access", 0, "{\"denied\":false,\"primary\":\"ria@offline.nl\",\"accounts\":[]}"),
                 new("folder-epochs:ria@offline.nl", 0, "{\"INBOX\":\"e1\"}"),
                 new("binary:ria%40offline.nl:inline:INBOX:5:2", 0, "{\"epoch\":\"e1\",\"ref\":{\"size\":5,\"chunks\":[\"c1\"]},\"headers\":[[\"Content-Type\",\"text/plain\"],[\"Set-Cookie\",\"x=1\"]]}"),
+                new("binary:ria%40offline.nl:attachment:INBOX:5:2", 0, "{\"epoch\":\"e1\",\"ref\":{\"size\":5,\"chunks\":[\"c1\"]},\"headers\":[[\"Content-Disposition\",\"attachment; filename*=UTF-8''rapport%20Q1.pdf\"]]}"),
                 new("c1", 0, "\"aGFsbG8=\"")]));
             var reply = Setup.Play(core, "request https://mail.offline.nl/api.php?action=inline&account=ria%40offline.nl&folder=INBOX&uid=5&part=2");
             StringAssert.Contains(" 200 OK ", reply);
             StringAssert.Contains("content-type: text/plain", reply);
             StringAssert.DoesNotContain("Set-Cookie", reply);
             StringAssert.EndsWith("length=5" + Environment.NewLine, reply);
+
+            // Without an account in the URL, the primary account's attachment is served.
+            reply = Setup.Play(core, "download https://mail.offline.nl/api.php?action=attachment&folder=INBOX&uid=5&part=2");
+            var saved = Regex.Match(reply, "download completed \\S+ -> (.+)").Groups[1].Value.Trim();
+            Assert.AreEqual(Path.Combine(Path.GetTempPath(), "XelaMail", "Attachments"), Path.GetDirectoryName(Path.GetDirectoryName(saved)));
+            Assert.AreEqual("rapport Q1.pdf", Path.GetFileName(saved));
+            Assert.AreEqual("hallo", File.ReadAllText(saved));
         }
     }
 

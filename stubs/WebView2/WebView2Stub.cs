@@ -10,6 +10,7 @@
  * - Standard input plays the page, one line each: a JSON object is raised as WebMessageReceived
  *   from the current Source; "navigate URL" (a link), "open URL" (window.open), "download URL",
  *   "close" (window.close()) and "request URL [METHOD]" (a resource request) raise the other events.
+ *   A download raises DownloadStarting once its response is in, named from its Content-Disposition.
  * - What the program sends to the page is written to standard output, one line each.
  */
 using System.Text.RegularExpressions;
@@ -323,7 +324,14 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// <summary>Runs one request through the filters and handlers, else over HTTP. Returns the status, 0 on failure.</summary>
-        internal async Task<int> RequestAsync(string uri, string method, string? saveTo = null)
+        internal async Task<int> RequestAsync(string uri, string method)
+        {
+            var response = await ResponseAsync(uri, method);
+            return response is null ? 0 : await ReadAsync(uri, method, response, null);
+        }
+
+        /// <summary>The response that a handler sets, else the one fetched over HTTP; null when the fetch fails.</summary>
+        private async Task<CoreWebView2WebResourceResponse?> ResponseAsync(string uri, string method)
         {
             CoreWebView2WebResourceResponse? response = null;
             if (filters.Any(f => f.IsMatch(uri)))
@@ -342,10 +350,14 @@ namespace Microsoft.Web.WebView2.Core
                 catch (Exception error)
                 {
                     Log($"request-failed {method} {uri}: {error.Message}");
-                    return 0;
                 }
             }
+            return response;
+        }
 
+        /// <summary>Reads the body, keeps its cookies and logs it; saveTo, when given, receives the body. Returns the status.</summary>
+        private async Task<int> ReadAsync(string uri, string method, CoreWebView2WebResourceResponse response, string? saveTo)
+        {
             using var body = new MemoryStream();
             await response.Content.CopyToAsync(body);
             CookieManager.Store(uri, response.Headers);
@@ -411,9 +423,17 @@ namespace Microsoft.Web.WebView2.Core
             }
         }
 
+        /// <summary>
+        /// As the browser does once the response headers are in: the suggested name comes from
+        /// Content-Disposition (filename* first, then filename), else from the URL path.
+        /// </summary>
         private async Task DownloadAsync(string uri)
         {
-            string name = Path.GetFileName(new Uri(uri).AbsolutePath);
+            var response = await ResponseAsync(uri, "GET");
+            Match header = Regex.Match(response?.Headers ?? "", @"^Content-Disposition:\s*(.+?)\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+            System.Net.Http.Headers.ContentDispositionHeaderValue.TryParse(header.Groups[1].Value, out var disposition);
+            string? name = disposition?.FileNameStar ?? disposition?.FileName?.Trim('"');
+            if (string.IsNullOrEmpty(name)) name = Path.GetFileName(new Uri(uri).AbsolutePath);
             string folder = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads");
             var operation = new CoreWebView2DownloadOperation(uri);
             var args = new CoreWebView2DownloadStartingEventArgs(operation, Path.Combine(folder, name));
@@ -425,7 +445,7 @@ namespace Microsoft.Web.WebView2.Core
                 return;
             }
             Directory.CreateDirectory(Path.GetDirectoryName(args.ResultFilePath)!);
-            bool saved = await RequestAsync(uri, "GET", args.ResultFilePath) is >= 200 and < 300;
+            bool saved = response is not null && await ReadAsync(uri, "GET", response, args.ResultFilePath) is >= 200 and < 300;
             Log($"download {(saved ? "completed" : "interrupted")} {uri} -> {args.ResultFilePath}");
             operation.Finish(saved ? CoreWebView2DownloadState.Completed : CoreWebView2DownloadState.Interrupted);
         }
