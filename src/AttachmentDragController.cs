@@ -154,11 +154,11 @@ internal sealed class AttachmentDragController : IDisposable
             }
             finally { dragging = false; }
         }
-        catch (OperationCanceledException) { Status(item, "cancelled"); }
+        catch (OperationCanceledException) { prepared.Remove(item.Id); Status(item, "cancelled"); }
         catch (Exception)
         {
-            // Forgetting the failed entry lets the same id start over. Only start requests show
-            // the error.
+            // Forgetting the failed or cancelled entry lets the same id start over. Only start
+            // requests show the error.
             prepared.Remove(item.Id);
             DeleteUnused(item);
             if (type == "attachment-drag-start")

@@ -118,6 +118,13 @@ internal sealed class SingleInstanceCoordinator : IDisposable
         mutex = new Mutex(initiallyOwned: true, MutexName + suffix, out var createdNew);
         ownsMutex = createdNew;
         IsPrimary = createdNew;
+        // A normal-mode primary also holds the preview mutex. A preview launch that it blocks
+        // signals that window's event instead.
+        if (!createdNew && ClientMode.OfflinePreview && Mutex.TryOpenExisting(MutexName, out var normal))
+        {
+            normal.Dispose();
+            suffix = "";
+        }
 
         // In normal mode the primary also takes the preview mutex. If a preview copy already holds
         // it, this launch is secondary and signals the preview's event instead, so that window
@@ -304,7 +311,15 @@ internal sealed class UpdateProgressDialog : Form, IProgress<int>
         if (InvokeRequired)
         {
             // Invoke blocks the worker until the UI thread has applied the value.
-            Invoke(new Action(() => Report(percentage)));
+            try
+            {
+                Invoke(new Action(() => Report(percentage)));
+            }
+            catch (InvalidOperationException)
+            {
+                // Het venster is gesloten tussen deze controle en Invoke.
+            }
+
             return;
         }
 

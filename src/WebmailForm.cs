@@ -1901,6 +1901,7 @@ sealed class WebmailForm : Form
                 webView.CoreWebView2.RemoveScriptToExecuteOnDocumentCreated(nativeScriptId);
             // The new controller reads the updated host and address. The home page is loaded only
             // after the new bridge is registered.
+            attachmentDrag?.Dispose();
             attachmentDrag = new AttachmentDragController(this, webView.CoreWebView2, () => AllowedHost, () => accountAddress);
             nativeScriptId = await webView.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(BridgeForAccount());
             ShowLoading();

@@ -10,9 +10,9 @@ internal sealed class EncryptedStore : IDisposable {
  /// The key must be 32 bytes; it is copied so disposal can zero it.
  /// </summary>
  internal EncryptedStore(string path,byte[] key){ if(key.Length!=32) throw new ArgumentException("Invalid key");
-  secret=key.ToArray(); Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!); db=new(new SqliteConnectionStringBuilder{DataSource=path,Pooling=false}.ToString()); db.Open();
+  secret=key.ToArray(); Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!); db=new(new SqliteConnectionStringBuilder{DataSource=path,Pooling=false}.ToString()); try{ db.Open();
   using var c=db.CreateCommand(); c.CommandText="PRAGMA journal_mode=WAL; PRAGMA synchronous=FULL; PRAGMA secure_delete=ON; PRAGMA busy_timeout=10000; CREATE TABLE IF NOT EXISTS records (id TEXT PRIMARY KEY, version INTEGER NOT NULL, payload BLOB NOT NULL);"; c.ExecuteNonQuery();
-  try{ using var t=db.BeginTransaction(); using var c1=db.CreateCommand(); c1.Transaction=t; c1.CommandText="CREATE TABLE IF NOT EXISTS key_check (slot INTEGER PRIMARY KEY CHECK(slot=1), id TEXT NOT NULL, payload BLOB NOT NULL)"; c1.ExecuteNonQuery();
+    using var t=db.BeginTransaction(); using var c1=db.CreateCommand(); c1.Transaction=t; c1.CommandText="CREATE TABLE IF NOT EXISTS key_check (slot INTEGER PRIMARY KEY CHECK(slot=1), id TEXT NOT NULL, payload BLOB NOT NULL)"; c1.ExecuteNonQuery();
     // An existing check record must decrypt; a wrong key throws here, and the catch closes the
     // connection and zeroes the key copy.
     c1.CommandText="SELECT id,payload FROM key_check WHERE slot=1"; using(var r=c1.ExecuteReader()) if(r.Read()) Open(r.GetString(0),(byte[])r[1]);
