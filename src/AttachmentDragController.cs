@@ -186,7 +186,7 @@ internal sealed class AttachmentDragController : IDisposable
             byte[]? bytes = await Task.Run(() =>
             {
                 Offline.OfflineBinaryReader.Authorize(store, item.Query);
-                try { return Offline.OfflineBinaryReader.Read(store, item.Query, true)?.Item1; }
+                try { return Offline.OfflineBinaryReader.Read(store, item.Query, true)?.Body; }
                 catch (IOException) { return null; }
             }, cancellation);
             if (bytes is null)

@@ -26,7 +26,7 @@ internal static class ShellResourceHeaders
             _=>"application/octet-stream"
         };
 
-    internal static string BinaryHeaders(IEnumerable<(string Item1, string Item2)> savedHeaders)
+    internal static string BinaryHeaders(IEnumerable<(string Name, string Value)> savedHeaders)
     {
         // Every stored binary response is no-store, nosniff and sandboxed with no allowed sources,
         // so stored markup cannot run scripts or load content.
