@@ -58,8 +58,7 @@ internal sealed class AttachmentDragController : IDisposable
     /// </summary>
     internal void Handle(JsonElement message)
     {
-        JsonElement typeValue = message.GetProperty("type");
-        string type = typeValue.GetString() ?? "";
+        string type = message.GetProperty("type").GetString() ?? "";
         if (type == "attachment-drag-clear") { Clear(); return; }
         if (type is not "attachment-drag-prepare" and not "attachment-drag-start") return;
         if (!message.TryGetProperty("id", out JsonElement idValue) ||

@@ -21,7 +21,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Win32;
 using CalviVia.Windows.Offline;
-using CalviVia.Windows;
 
 namespace CalviVia.Windows;
 

@@ -12,12 +12,12 @@ internal sealed class EncryptedStore : IDisposable {
  internal EncryptedStore(string path,byte[] key){ if(key.Length!=32) throw new ArgumentException("Invalid key");
   secret=key.ToArray(); Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!); db=new(new SqliteConnectionStringBuilder{DataSource=path,Pooling=false}.ToString()); try{ db.Open();
   using var c=db.CreateCommand(); c.CommandText="PRAGMA journal_mode=WAL; PRAGMA synchronous=FULL; PRAGMA secure_delete=ON; PRAGMA busy_timeout=10000; CREATE TABLE IF NOT EXISTS records (id TEXT PRIMARY KEY, version INTEGER NOT NULL, payload BLOB NOT NULL);"; c.ExecuteNonQuery();
-    using var t=db.BeginTransaction(); using var c1=db.CreateCommand(); c1.Transaction=t; c1.CommandText="CREATE TABLE IF NOT EXISTS key_check (slot INTEGER PRIMARY KEY CHECK(slot=1), id TEXT NOT NULL, payload BLOB NOT NULL)"; c1.ExecuteNonQuery();
+    using var t=db.BeginTransaction(); using var keyCheck=db.CreateCommand(); keyCheck.Transaction=t; keyCheck.CommandText="CREATE TABLE IF NOT EXISTS key_check (slot INTEGER PRIMARY KEY CHECK(slot=1), id TEXT NOT NULL, payload BLOB NOT NULL)"; keyCheck.ExecuteNonQuery();
     // An existing check record must decrypt; a wrong key throws here, and the catch closes the
     // connection and zeroes the key copy.
-    c1.CommandText="SELECT id,payload FROM key_check WHERE slot=1"; using(var r=c1.ExecuteReader()) if(r.Read()) Open(r.GetString(0),(byte[])r[1]);
+    keyCheck.CommandText="SELECT id,payload FROM key_check WHERE slot=1"; using(var r=keyCheck.ExecuteReader()) if(r.Read()) Open(r.GetString(0),(byte[])r[1]);
     // OR IGNORE writes the check record only on first creation.
-    c1.CommandText="INSERT OR IGNORE INTO key_check(slot,id,payload) VALUES(1,$id,$payload)"; var id=Id("key-check-v1"); c1.Parameters.AddWithValue("$id",id); c1.Parameters.AddWithValue("$payload",Seal(id,"key-check-v1","PrileNix encrypted store v1")); c1.ExecuteNonQuery();
+    keyCheck.CommandText="INSERT OR IGNORE INTO key_check(slot,id,payload) VALUES(1,$id,$payload)"; var id=Id("key-check-v1"); keyCheck.Parameters.AddWithValue("$id",id); keyCheck.Parameters.AddWithValue("$payload",Seal(id,"key-check-v1","PrileNix encrypted store v1")); keyCheck.ExecuteNonQuery();
     t.Commit();
   } catch { db.Dispose(); CryptographicOperations.ZeroMemory(secret); throw; } }
  /// <summary>
