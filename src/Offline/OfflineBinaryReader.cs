@@ -54,8 +54,8 @@ internal static class OfflineBinaryReader
     }
     private static byte[] ReadChunks(EncryptedStore store,JsonElement reference)
     {
-        // The size must lie between 0 and 67,108,864 bytes (64 MiB).
-        long expected=reference.GetProperty("size").GetInt64();if(expected<0||expected>67108864L)throw new IOException();
+        // The size must lie between 0 and MaximumBytes (64 MiB).
+        long expected=reference.GetProperty("size").GetInt64();if(expected<0||expected>AttachmentExportPolicy.MaximumBytes)throw new IOException();
         using var output=new MemoryStream();foreach(JsonElement key in reference.GetProperty("chunks").EnumerateArray()){
             // Each chunk is stored as a JSON string holding base64.
             byte[] part=Convert.FromBase64String(JsonSerializer.Deserialize<string>((store.Read(key.GetString())??throw new IOException()).Value));
