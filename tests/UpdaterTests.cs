@@ -50,6 +50,8 @@ public sealed class UpdaterTests
 
     private static string Hash(byte[] data) => BitConverter.ToString(SHA256.Create().ComputeHash(data)).Replace("-", "").ToLowerInvariant();
 
+    private static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+
     private sealed class Progress : IProgress<int>
     {
         internal readonly List<int> Reports = [];
@@ -66,7 +68,7 @@ public sealed class UpdaterTests
         var prepared = await updater.DownloadAndPrepareAsync(offered, progress, CancellationToken.None);
         Assert.AreEqual(100, progress.Reports.Last());
 
-        var target = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        var target = NewFolder();
         File.WriteAllText(Path.Combine(target, ClientUpdater.ExecutableName), "oude versie");
         UpdaterMode.Apply(prepared.Directory, target);
         Assert.AreEqual("nieuwe versie", File.ReadAllText(Path.Combine(target, ClientUpdater.ExecutableName)));
@@ -76,7 +78,6 @@ public sealed class UpdaterTests
     [Test]
     public void FailedReplacementStartsTheOldClientAgain()
     {
-        string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
         var source = NewFolder();
         var target = NewFolder();
         var client = Path.Combine(target, ClientUpdater.ExecutableName);
